@@ -1,0 +1,7 @@
+namespace Distributor
+{
+    /// <summary>
+    /// Takes no arguments and returns nothing.
+    /// </summary>
+    public delegate void ExitDelegate();
+}
