@@ -4,9 +4,6 @@ using System.ComponentModel.Composition;
 using Devices.Common.Interfaces.Protocol;
 using Devices.Communication.Edge.Devices;
 using Devices.Communication.Edge.Interfaces;
-using Devices.Communication.Edge.Properties;
-using Devices.Communication.Interfaces;
-using Devices.Communication.Messages;
 using Devices.Communication.Protocol;
 
 namespace Devices.Communication.Edge.Protocol

@@ -43,9 +43,8 @@ namespace Devices.Communication.Edge.Toolkit
 
         public static async Task<ProteusMessage> DisplayMessage(this IProtocol protocol, string message, string threadName)
         {
-            // The announced length counts characters, while the packets carry UTF-8 bytes, which
-            // differ for non-ASCII text.
-            var displayResponse = await protocol.SendAndReceive<ProteusMessage>(new DisplayMessageCommand(threadName, (ushort)message.Length), TimeSpan.FromSeconds(10));
+            // The announced length counts the UTF-8 bytes that the packets carry.
+            var displayResponse = await protocol.SendAndReceive<ProteusMessage>(new DisplayMessageCommand(threadName, (ushort)Encoding.UTF8.GetByteCount(message)), TimeSpan.FromSeconds(10));
             int packetNumber = 0;
             byte[] messageData = Encoding.UTF8.GetBytes(message);
 
@@ -55,7 +54,7 @@ namespace Devices.Communication.Edge.Toolkit
             WriteBag<ToolkitResult, PacketAckMessage> bag = new WriteBag<ToolkitResult, PacketAckMessage>
             {
                 FileData = messageData,
-                CommandFactory = (offset, len) => new PacketDataCommand((CommandNumbers)DeviceProtocol.DeviceCommands.DisplayMessage, ++packetNumber, messageData, offset, crc)
+                CommandFactory = (offset, len) => new PacketDataCommand((CommandNumbers)ProteusProtocol.DeviceCommands.DisplayMessage, ++packetNumber, messageData, offset, crc)
             };
 
             WriteBag<ToolkitResult, PacketAckMessage> bret = await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, bag);
@@ -77,7 +76,7 @@ namespace Devices.Communication.Edge.Toolkit
             WriteBag<ToolkitResult, PacketAckMessage> bag = new WriteBag<ToolkitResult, PacketAckMessage>
             {
                 FileData = fileData,
-                CommandFactory = (offset, len) => new PacketDataCommand((CommandNumbers)DeviceProtocol.DeviceCommands.LoadApp, ++packetNumber, fileData, offset, crc)
+                CommandFactory = (offset, len) => new PacketDataCommand((CommandNumbers)ProteusProtocol.DeviceCommands.LoadApp, ++packetNumber, fileData, offset, crc)
             };
 
             // The returned bag is not inspected, so any packet failure surfaces only through

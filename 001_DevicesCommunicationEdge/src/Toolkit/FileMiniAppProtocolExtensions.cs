@@ -61,7 +61,7 @@ namespace Devices.Communication.Edge.Toolkit
             // changing directory.
             WriteFileMessage writeFileResposne = await protocol.SendAndReceive<WriteFileMessage>(new WriteFileCommand(filename, (uint)(fileData.Length)), TimeSpan.FromSeconds(10));
             // The device must accept the write before any data packets are sent.
-            if (writeFileResposne.ErrorCode != ProteusErrorCode.Success)
+            if (writeFileResposne.ErrorCode != ErrorCodes.NoError)
                 throw new InvalidOperationException($"Write file failed: {writeFileResposne}");
 
             int packetNumber = 0;
@@ -192,7 +192,7 @@ namespace Devices.Communication.Edge.Toolkit
             await LoadProteusMiniApp(protocol, SlsDeviceDetails.MiniApp.File);
 
             ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new ChangeDirectoryCommand(directory), TimeSpan.FromSeconds(10));
-            if (cdResponse.ErrorCode != ProteusErrorCode.Success)
+            if (cdResponse.ErrorCode != ErrorCodes.NoError)
                 throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
         }
 
@@ -210,7 +210,7 @@ namespace Devices.Communication.Edge.Toolkit
             var mdToPath = Path.GetFileName(directory);
 
             ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new CreateDirectoryCommand(mdToPath), TimeSpan.FromSeconds(10));
-            if (cdResponse.ErrorCode != ProteusErrorCode.Success)
+            if (cdResponse.ErrorCode != ErrorCodes.NoError)
                 throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
         }
 
@@ -227,7 +227,7 @@ namespace Devices.Communication.Edge.Toolkit
             var mdToPath = Path.GetFileName(directory);
 
             ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new RemoveDirectoryCommand(mdToPath), TimeSpan.FromSeconds(10));
-            if (cdResponse.ErrorCode != ProteusErrorCode.Success)
+            if (cdResponse.ErrorCode != ErrorCodes.NoError)
                 throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
         }
 
@@ -271,7 +271,7 @@ namespace Devices.Communication.Edge.Toolkit
                     filename = filename.Substring(1);
                 string cdToPath = "\\" + Path.GetDirectoryName(filename);
                 ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new ChangeDirectoryCommand(cdToPath), TimeSpan.FromSeconds(10));
-                if (cdResponse.ErrorCode != ProteusErrorCode.Success)
+                if (cdResponse.ErrorCode != ErrorCodes.NoError)
                     throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
             }
         }

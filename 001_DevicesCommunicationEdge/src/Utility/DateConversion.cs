@@ -19,9 +19,8 @@ namespace Devices.Communication.Edge.Utility
 			int day = (dateRaw & MaskCreationDate_Day) >> ShiftCreationDate_Day;
 			int hour = (timeRaw & MaskCreationTime_Hour) >> ShiftCreationTime_Hour;
 			int minute = (timeRaw & MaskCreationTime_Minute) >> ShiftCreationTime_Minute;
-			// Seconds are read as stored, without doubling, so a raw value of 30 means 30 seconds
-			// and 30..31 decode to nothing valid.
-			int second = (timeRaw & MaskCreationTime_Second) >> ShiftCreationTime_Second;
+			// Seconds are stored in two-second steps, so a raw value of 22 means 44 seconds.
+			int second = ((timeRaw & MaskCreationTime_Second) >> ShiftCreationTime_Second) * 2;
 
 			// DaysInMonth runs only after the month check passes, since it throws for months
 			// outside 1..12; the order of these tests matters.
@@ -41,11 +40,10 @@ namespace Devices.Communication.Edge.Utility
 				((dateTime.Month << ShiftCreationDate_Month) & MaskCreationDate_Month) |
 				((dateTime.Day << ShiftCreationDate_Day) & MaskCreationDate_Day));
 
-			// Seconds above 31 lose their top bit to the 5-bit mask, so 45 seconds round-trips as
-			// 13.
+			// Seconds are halved to fit the 5-bit field, so 45 seconds round-trips as 44.
 			timeRaw = (ushort)(((dateTime.Hour << ShiftCreationTime_Hour) & MaskCreationTime_Hour) |
 				((dateTime.Minute << ShiftCreationTime_Minute) & MaskCreationTime_Minute) |
-				((dateTime.Second << ShiftCreationTime_Second) & MaskCreationTime_Second));
+				(((dateTime.Second / 2) << ShiftCreationTime_Second) & MaskCreationTime_Second));
 		}
 
 		private const ushort MaskCreationDate_Year = 0xFE00;

@@ -1,0 +1,6 @@
+namespace Devices.Communication.Edge.Protocol.Message
+{
+    public class WriteFileMessage : ProteusMessage
+    {
+    }
+}
