@@ -322,11 +322,11 @@ $"<? xml version=\"1.0\" encoding=\"utf-8\" ?>\n<!--id, longname are the only pa
             var copiedInThisScope = 0;
             foreach (string entry in entries)
             {
-                // Windows paths are used for the prefix, which is escaped so it is matched
-                // literally; the regex then strips it and any backslashes after it to get the
-                // device-relative name.
+                // The prefix and the entry are both taken with backslashes, the prefix escaped so it
+                // is matched literally; the regex then strips it and any backslashes after it to get
+                // the device-relative name.
                 var enumRootWithSeparator = Regex.Escape(Path.Combine(enumRoot, deviceRoot).Replace("/", "\\"));
-                var relativePart = Regex.Replace(entry, $@"{enumRootWithSeparator}\\*", string.Empty);
+                var relativePart = Regex.Replace(entry.Replace("/", "\\"), $@"{enumRootWithSeparator}\\*", string.Empty);
 
                 if (Directory.Exists(entry))
                 {
