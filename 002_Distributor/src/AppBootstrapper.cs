@@ -17,8 +17,6 @@ using System.IO;
 
 namespace Distributor
 {
-    public delegate void ExitDelegate();
-
     /// <summary>
     /// Composes the app with MEF, allows only one update tool to run at a time, loads shared
     /// visuals and then shows the main window.

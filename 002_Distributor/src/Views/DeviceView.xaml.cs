@@ -9,6 +9,7 @@ namespace Distributor.Views
     {
         public DeviceView()
         {
+            InitializeComponent();
         }
     }
 }
