@@ -10,13 +10,19 @@ using Xunit;
 
 namespace Tests
 {
-    public class DistributorTests
+    public class DistributorTests : IDisposable
     {
         private const string Vin = "1FTFW1ET5DFC10312";
         private static readonly byte[] Header = { 0x01, 0x02, 0x14, 0x38, 0x36, 0x31, 0x30, 0x30, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20, 0x20 };
         private static readonly byte[] Pec = { 0x01, 0x05, 0x14, 0x77, 0x88 };
         private readonly string folder = Device.NewFolder();
         private readonly string pc = Device.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(this.folder, true);
+            Directory.Delete(this.pc, true);
+        }
 
         private IDeviceCommunication Claim(string prettyName = "CTS3")
         {

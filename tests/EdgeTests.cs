@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class EdgeTests
+    public class EdgeTests : IDisposable
     {
         private readonly string folder = Device.NewFolder();
         private readonly SimulatedSlsDevice device;
@@ -20,6 +20,11 @@ namespace Tests
         public EdgeTests()
         {
             this.device = new SimulatedSlsDevice(this.folder);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(this.folder, true);
         }
 
         class OtherDevice : IDeviceObserver, IDeviceDetails

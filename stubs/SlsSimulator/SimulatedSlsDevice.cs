@@ -214,10 +214,10 @@ namespace SlsSimulator
         {
             this.uploadCommand = packetCommand;
             this.uploadLength = length;
-            this.upload = new MemoryStream();
+            this.upload = length == 0 ? null : new MemoryStream();
             this.uploaded = done;
             if (length == 0)
-                this.Packet(new byte[5 + PacketSize]);
+                done(new byte[0]);
             return Reply(answered == 0 ? packetCommand : answered, 0, NoError, new byte[8]);
         }
 
