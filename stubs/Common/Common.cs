@@ -64,10 +64,10 @@ namespace Common
         {
             var excluded = ExcludeMasks.SelectMany(mask => Directory.GetFiles(folder, mask)).Select(Path.GetFullPath);
             var files = Directory.GetFiles(folder, "*.dll").Concat(Directory.GetFiles(folder, "*.exe")).Select(Path.GetFullPath).Except(excluded);
-            var assemblies = files.Select(Load).Where(a => a != null).ToList();
+            var catalogs = files.Select(Load).Where(c => c != null).ToList();
             var entry = Assembly.GetEntryAssembly();
-            if (IncludeEntryAssembly && entry != null)
-                assemblies.Add(entry);
+            if (IncludeEntryAssembly && entry != null && catalogs.All(c => c.Assembly != entry))
+                catalogs.Add(new AssemblyCatalog(entry));
 
             var embedded = new Dictionary<string, Assembly>();
             foreach (var name in entry?.GetManifestResourceNames().Where(n => n.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)) ?? new string[0])
@@ -79,9 +79,8 @@ namespace Common
                 }
             }
 
-            var di = new MefDI { Assemblies = assemblies.Distinct().ToList(), EmbeddedAssemblies = embedded };
-            var catalog = new AggregateCatalog(di.Assemblies.Union(embedded.Values).Select(a => new AssemblyCatalog(a)));
-            di.Container = new CompositionContainer(catalog);
+            var di = new MefDI { Assemblies = catalogs.Select(c => c.Assembly).ToList(), EmbeddedAssemblies = embedded };
+            di.Container = new CompositionContainer(new AggregateCatalog(catalogs.Concat(embedded.Values.Select(a => new AssemblyCatalog(a)))));
             var batch = new CompositionBatch();
             batch.AddExportedValue<IDI>(di);
             di.Container.Compose(batch);
@@ -89,15 +88,16 @@ namespace Common
         }
 
         /// <summary>
-        /// Null for a file that is not a .NET assembly or whose parts cannot all be read.
+        /// The catalog of a file's assembly; null for a file that is not a .NET assembly or whose
+        /// parts cannot all be read.
         /// </summary>
-        private static Assembly Load(string file)
+        private static AssemblyCatalog Load(string file)
         {
             try
             {
-                var assembly = Assembly.LoadFrom(file);
-                new AssemblyCatalog(assembly).Parts.ToList();
-                return assembly;
+                var catalog = new AssemblyCatalog(Assembly.LoadFrom(file));
+                catalog.Parts.ToList();
+                return catalog;
             }
             catch (Exception)
             {
