@@ -100,27 +100,27 @@ namespace SlsSimulator
                 case GetCurrentDirectory:
                     return this.NextPart(command);
                 case CreateDirectory:
-                    var created = this.HostPath(this.Resolve(Name(command)));
+                    var created = this.Target(command);
                     if (Directory.Exists(created) || File.Exists(created))
                         return Reply(number, 0, Refused);
                     Directory.CreateDirectory(created);
                     return Reply(number, 0, NoError);
                 case RemoveDirectory:
-                    Directory.Delete(this.HostPath(this.Resolve(Name(command))));
+                    Directory.Delete(this.Target(command));
                     return Reply(number, 0, NoError);
                 case WriteFile:
-                    var written = this.HostPath(this.Resolve(Name(command)));
+                    var written = this.Target(command);
                     if (!Directory.Exists(Path.GetDirectoryName(written)))
                         return Reply(number, 0, NotFound);
                     return this.StartUpload(PacketData, Size(command), data => File.WriteAllBytes(written, data), number);
                 case DeleteFile:
-                    var deleted = this.HostPath(this.Resolve(Name(command)));
+                    var deleted = this.Target(command);
                     if (!File.Exists(deleted))
                         return Reply(number, 0, NotFound);
                     File.Delete(deleted);
                     return Reply(number, 0, NoError);
                 case GetFileInfo:
-                    var info = new FileInfo(this.HostPath(this.Resolve(Name(command))));
+                    var info = new FileInfo(this.Target(command));
                     if (!info.Exists)
                         return Reply(number, 0, NotFound);
                     var entry = Entry(info);
@@ -135,7 +135,7 @@ namespace SlsSimulator
 
         private byte[] SetInfo(byte[] command)
         {
-            var file = new FileInfo(this.HostPath(this.Resolve(Name(command))));
+            var file = new FileInfo(this.Target(command));
             if (!file.Exists)
                 return Reply(command[0], 0, NotFound);
             int date = BitConverter.ToUInt16(command, 1 + NameSize), time = BitConverter.ToUInt16(command, 3 + NameSize);
@@ -160,16 +160,17 @@ namespace SlsSimulator
                     this.Split(number, Encoding.UTF8.GetBytes("/" + string.Join("/", this.current)));
                 else if (number == ReadFile)
                 {
-                    var file = this.HostPath(this.Resolve(Name(command)));
+                    var file = this.Target(command);
                     if (!File.Exists(file))
                         return Reply(number, 0, NotFound);
                     this.Split(ReadFileData, File.ReadAllBytes(file));
                 }
                 else
                 {
-                    var mask = "^" + Regex.Escape(Name(command).TrimEnd('.')).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
+                    var dosMask = Name(command);
+                    var mask = "^" + Regex.Escape(dosMask.TrimEnd('.')).Replace(@"\*", ".*").Replace(@"\?", ".") + "$";
                     var found = new DirectoryInfo(this.HostPath(this.current)).GetFileSystemInfos()
-                        .Where(e => Regex.IsMatch(e.Name, mask, RegexOptions.IgnoreCase) && !(Name(command).EndsWith(".") && e.Name.Contains(".")));
+                        .Where(e => Regex.IsMatch(e.Name, mask, RegexOptions.IgnoreCase) && !(dosMask.EndsWith(".") && e.Name.Contains(".")));
                     foreach (var entry in found)
                         this.Split(number, Entry(entry).Concat(Encoding.UTF8.GetBytes(entry.Name)).Concat(new byte[1]).ToArray());
                     if (this.parts.Count == 0)
@@ -279,6 +280,14 @@ namespace SlsSimulator
                     resolved.RemoveAt(resolved.Count - 1);
             }
             return resolved;
+        }
+
+        /// <summary>
+        /// Where on the PC the name a command carries lies.
+        /// </summary>
+        private string Target(byte[] command)
+        {
+            return this.HostPath(this.Resolve(Name(command)));
         }
 
         private string HostPath(List<string> parts)
