@@ -84,9 +84,14 @@ namespace Tests
             var data = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(Path.Combine(this.folder, "logs", "a.bin"), data);
             var progress = new System.Collections.Generic.List<int>();
-            Assert.Equal(data, await Device.Attach(this.device).ReadFile("/logs/a.bin", progress.Add));
+            var protocol = Device.Attach(this.device);
+            Assert.Equal(data, await protocol.ReadFile("/logs/a.bin", progress.Add));
             Assert.True(progress.Count > 1);
             Assert.Equal(100, progress.Last());
+
+            File.WriteAllText(Path.Combine(this.folder, "a.bin"), "root");
+            await protocol.ChangeDirectory("/");
+            Assert.Equal(data, await protocol.ReadFile("logs/a.bin"));
         }
 
         [Fact]
@@ -94,17 +99,30 @@ namespace Tests
         {
             var data = Enumerable.Range(0, 1000).Select(i => (byte)(i * 3)).ToArray();
             var progress = new System.Collections.Generic.List<int>();
-            await Device.Attach(this.device).WriteFile("/b.bin", data, progress.Add);
+            var protocol = Device.Attach(this.device);
+            await protocol.WriteFile("/b.bin", data, progress.Add);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(this.folder, "b.bin")));
             Assert.Equal(new[] { 25, 51, 76, 100 }, progress);
+
+            Directory.CreateDirectory(Path.Combine(this.folder, "sub"));
+            await protocol.WriteFile("sub/b.bin", new byte[] { 1 });
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Path.Combine(this.folder, "sub", "b.bin")));
         }
 
         [Fact]
         public async Task DeletesAFile()
         {
             File.WriteAllText(Path.Combine(this.folder, "gone.txt"), "x");
-            await Device.Attach(this.device).DeleteFile("/gone.txt");
+            var protocol = Device.Attach(this.device);
+            await protocol.DeleteFile("/gone.txt");
             Assert.False(File.Exists(Path.Combine(this.folder, "gone.txt")));
+
+            Directory.CreateDirectory(Path.Combine(this.folder, "sub"));
+            File.WriteAllText(Path.Combine(this.folder, "sub", "gone.txt"), "x");
+            File.WriteAllText(Path.Combine(this.folder, "gone.txt"), "kept");
+            await protocol.DeleteFile("sub/gone.txt");
+            Assert.False(File.Exists(Path.Combine(this.folder, "sub", "gone.txt")));
+            Assert.True(File.Exists(Path.Combine(this.folder, "gone.txt")));
         }
 
         [Fact]

@@ -31,9 +31,9 @@ namespace Devices.Communication.Edge.Toolkit
             await ChangeToDirectoryFileIsIn(protocol, filename);
 
             string fileOnly = Path.GetFileName(filename);
-            // GetFileInfo changes directory again with the full path, so the file size comes from
-            // the same file that is then read by its bare name.
-            GetFileInfoMessage fileInfo = await protocol.GetFileInfo(filename);
+            // The bare name, since the directory is already current, so the file size comes from
+            // the same file that is then read.
+            GetFileInfoMessage fileInfo = await protocol.GetFileInfo(fileOnly);
 
             var bag = new ReadBag<ToolkitResult, CrcDataMessage>
             {
@@ -57,9 +57,7 @@ namespace Devices.Communication.Edge.Toolkit
             await LoadProteusMiniApp(protocol, SlsDeviceDetails.MiniApp.File);
             await ChangeToDirectoryFileIsIn(protocol, filename);
 
-            // The full path is sent here, while read, delete and info send only the name after
-            // changing directory.
-            WriteFileMessage writeFileResposne = await protocol.SendAndReceive<WriteFileMessage>(new WriteFileCommand(filename, (uint)(fileData.Length)), TimeSpan.FromSeconds(10));
+            WriteFileMessage writeFileResposne = await protocol.SendAndReceive<WriteFileMessage>(new WriteFileCommand(Path.GetFileName(filename), (uint)(fileData.Length)), TimeSpan.FromSeconds(10));
             // The device must accept the write before any data packets are sent.
             if (writeFileResposne.ErrorCode != ErrorCodes.NoError)
                 throw new InvalidOperationException($"Write file failed: {writeFileResposne}");
@@ -118,8 +116,7 @@ namespace Devices.Communication.Edge.Toolkit
 
             string filePath = System.IO.Path.GetFileName(filename);
 
-            // The full filename is sent here and the stripped filePath is not used.
-            SetFileInfoMessage response = await protocol.SendAndReceive<SetFileInfoMessage>(new SetFileInfoCommand(filename, creation, security), TimeSpan.FromSeconds(10));
+            SetFileInfoMessage response = await protocol.SendAndReceive<SetFileInfoMessage>(new SetFileInfoCommand(filePath, creation, security), TimeSpan.FromSeconds(10));
             return response;
         }
 
@@ -240,16 +237,13 @@ namespace Devices.Communication.Edge.Toolkit
                     var miniApp = GetMiniApp(type, protocol.DeviceDetails);
                     await protocol.StopApp();
                     // When the helper binary is not found, the running app is still stopped and
-                    // the file helper is still recorded as loaded, although nothing new was
-                    // started.
+                    // the helper is still recorded as loaded, although nothing new was started.
                     if (miniApp != null)
                     {
                         await protocol.LoadApp(type.ToString(), miniApp);
                         await protocol.ExecApp(type.ToString());
                     }
-                    // The file helper is recorded as loaded for either accepted type, so a later
-                    // Flash request with this value still set skips loading.
-                    protocol.DeviceDetails.LoadedMiniApp = SlsDeviceDetails.MiniApp.File;
+                    protocol.DeviceDetails.LoadedMiniApp = type;
                 }
                 else
                     throw new InvalidOperationException("Cannot load miniapp of type " + type);
@@ -257,19 +251,20 @@ namespace Devices.Communication.Edge.Toolkit
         }
 
         /// <summary>
-        /// Only a path starting with "/" moves the device's directory; a relative or bare name is
-        /// resolved against whatever directory an earlier call left current. The leading slashes
+        /// A bare name leaves the device's directory as an earlier call left it; a relative path
+        /// moves into its directory from there. For a path starting with "/" the leading slashes
         /// are stripped and the rest rebuilt from the root with a backslash, e.g. "/logs/a.bin"
         /// becomes "\logs".
         /// </summary>
         private static async Task ChangeToDirectoryFileIsIn(IEdgeProtocol protocol, string filename)
         {
-            if (filename.StartsWith("/"))
+            if (filename.StartsWith("/") || !string.IsNullOrEmpty(Path.GetDirectoryName(filename)))
             {
                 //move to directory:
+                string root = filename.StartsWith("/") ? "\\" : "";
                 while (filename.StartsWith("/"))
                     filename = filename.Substring(1);
-                string cdToPath = "\\" + Path.GetDirectoryName(filename);
+                string cdToPath = root + Path.GetDirectoryName(filename);
                 ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new ChangeDirectoryCommand(cdToPath), TimeSpan.FromSeconds(10));
                 if (cdResponse.ErrorCode != ErrorCodes.NoError)
                     throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
