@@ -105,6 +105,11 @@ namespace Tests
             var names = File.ReadAllText(OnDevice(Vin, "LevelNames.xml"));
             Assert.Contains("<level id=\"1\" shortname=\"\" longname=\"Towing\"", names);
             Assert.Contains("<level id=\"2\" shortname=\"\" longname=\"Economy\"", names);
+            System.Xml.Linq.XDocument.Parse(names);
+
+            File.Delete(OnDevice(Vin, "LevelNames.xml"));
+            await this.Claim().WriteLevels(Vin, new LevelFile[0]);
+            Assert.True(File.Exists(OnDevice(Vin, "LevelNames.xml")));
         }
 
         [Fact]

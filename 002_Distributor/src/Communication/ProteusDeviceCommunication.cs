@@ -269,7 +269,7 @@ namespace Distributor.Communication
                             }
 
                             var levelLineTemplate = LEVELLINESOURCE;
-                            levelLines += string.Format(levelLineTemplate, levelIndex, Path.GetFileNameWithoutExtension(file.Name));
+                            levelLines += string.Format(levelLineTemplate, levelIndex, System.Security.SecurityElement.Escape(Path.GetFileNameWithoutExtension(file.Name)));
                             levelIndex++;
                         }
                         else
@@ -284,8 +284,9 @@ namespace Distributor.Communication
                 }
 
                 var xmlLevelNames = 
-$"<? xml version=\"1.0\" encoding=\"utf-8\" ?>\n<!--id, longname are the only parameters that are required for each level-->\n<!--stock level is required -->\n<root>\n\t<levels>\n\t\t<level id=\"0\" shortname=\"\" longname=\"Stock\" description=\"This will program your vehicle back to stock.\\n\\nContinue?\" hot=\"0\" />\n{levelLines}\n\t</levels>\n</root>\n";
+$"<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<!--id, longname are the only parameters that are required for each level-->\n<!--stock level is required -->\n<root>\n\t<levels>\n\t\t<level id=\"0\" shortname=\"\" longname=\"Stock\" description=\"This will program your vehicle back to stock.\\n\\nContinue?\" hot=\"0\" />\n{levelLines}\n\t</levels>\n</root>\n";
 
+                await Protocol.ChangeDirectory($"/{vin}");
                 fileName = "LevelNames.xml";
                 await CheckAndDeleteFile(fileName);
                 {

@@ -18,15 +18,25 @@ namespace Distributor.Resources
 
         public static ImageSource ToImageSource(this Icon value)
         {
-            // GetHbitmap makes a GDI handle the garbage collector never frees, so it is deleted
-            // below once copied.
-            IntPtr icon = value.ToBitmap().GetHbitmap();
-            ImageSource imgSource = Imaging.CreateBitmapSourceFromHBitmap(icon, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-            // SetLastError lets Win32Exception report why the handle could not be deleted.
-            if (!DeleteObject(icon))
-                throw new Win32Exception();
+            using (Bitmap bitmap = value.ToBitmap())
+            {
+                // GetHbitmap makes a GDI handle the garbage collector never frees, so it is deleted
+                // below once copied, or when the copy throws.
+                IntPtr icon = bitmap.GetHbitmap();
+                ImageSource imgSource;
+                try
+                {
+                    imgSource = Imaging.CreateBitmapSourceFromHBitmap(icon, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                }
+                finally
+                {
+                    // SetLastError lets Win32Exception report why the handle could not be deleted.
+                    if (!DeleteObject(icon))
+                        throw new Win32Exception();
+                }
 
-            return imgSource;
+                return imgSource;
+            }
         }
     }
 }
