@@ -23,7 +23,7 @@ namespace Devices.Communication.Edge.Toolkit
 {
     public static class FileMiniappProtocolExtensions
     {
-        private static readonly string FileMiniAppPath = $"MiniApp_FileAccess.elf.bin";
+        private static readonly string FileMiniAppPath = "MiniApp_FileAccess.elf.bin";
 
         public static async Task<byte[]> ReadFile(this IEdgeProtocol protocol, string filename, Action<int> progressCallback = null)
         {
@@ -57,20 +57,19 @@ namespace Devices.Communication.Edge.Toolkit
             await LoadProteusMiniApp(protocol, SlsDeviceDetails.MiniApp.File);
             await ChangeToDirectoryFileIsIn(protocol, filename);
 
-            WriteFileMessage writeFileResposne = await protocol.SendAndReceive<WriteFileMessage>(new WriteFileCommand(Path.GetFileName(filename), (uint)(fileData.Length)), TimeSpan.FromSeconds(10));
+            WriteFileMessage writeFileResponse = await protocol.SendAndReceive<WriteFileMessage>(new WriteFileCommand(Path.GetFileName(filename), (uint)fileData.Length), TimeSpan.FromSeconds(10));
             // The device must accept the write before any data packets are sent.
-            if (writeFileResposne.ErrorCode != ErrorCodes.NoError)
-                throw new InvalidOperationException($"Write file failed: {writeFileResposne}");
+            if (writeFileResponse.ErrorCode != ErrorCodes.NoError)
+                throw new InvalidOperationException($"Write file failed: {writeFileResponse}");
 
             int packetNumber = 0;
 
             // Packet numbers start at 1 because of the pre-increment. Each CRC covers only the
             // bytes that remain, e.g. 1000 bytes with len 512 at offset 512 give a CRC over 488
             // bytes.
-            Func<int, int, PacketDataCommand> deletgat = (offset, len) =>
+            Func<int, int, PacketDataCommand> commandFactory = (offset, len) =>
             {
-                const int packetDataCommandNumber = 0x2C;
-                return new PacketDataCommand((CommandNumbers)(byte)packetDataCommandNumber,
+                return new PacketDataCommand(CommandNumbers.PacketData,
                     ++packetNumber, fileData, offset,
                     CRCStream.CRC32(fileData, offset, Math.Min(len, fileData.Length - offset)));
             };
@@ -81,10 +80,10 @@ namespace Devices.Communication.Edge.Toolkit
                 TotalLength = (uint)fileData.Length,
                 BytesRead = 0,
                 ProgressCallback = progressCallback,
-                CommandFactory = deletgat
+                CommandFactory = commandFactory
             };
-            var writeBag = await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, packetAckBag);
-            return writeFileResposne;
+            await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, packetAckBag);
+            return writeFileResponse;
         }
 
         public static async Task DeleteFile(this IEdgeProtocol protocol, string filename)
@@ -95,7 +94,7 @@ namespace Devices.Communication.Edge.Toolkit
             string fileOnly = Path.GetFileName(filename);
 
             // The response is not checked, so a failed delete raises no error here.
-            ProteusMessage response = await protocol.SendAndReceive<ProteusMessage>(new DeleteFileCommand(fileOnly), TimeSpan.FromSeconds(10));
+            await protocol.SendAndReceive<ProteusMessage>(new DeleteFileCommand(fileOnly), TimeSpan.FromSeconds(10));
         }
 
         public static async Task<GetFileInfoMessage> GetFileInfo(this IEdgeProtocol protocol, string filename)
@@ -114,7 +113,7 @@ namespace Devices.Communication.Edge.Toolkit
             await LoadProteusMiniApp(protocol, SlsDeviceDetails.MiniApp.File);
             await ChangeToDirectoryFileIsIn(protocol, filename);
 
-            string filePath = System.IO.Path.GetFileName(filename);
+            string filePath = Path.GetFileName(filename);
 
             SetFileInfoMessage response = await protocol.SendAndReceive<SetFileInfoMessage>(new SetFileInfoCommand(filePath, creation, security), TimeSpan.FromSeconds(10));
             return response;
@@ -124,11 +123,10 @@ namespace Devices.Communication.Edge.Toolkit
         {
             await LoadProteusMiniApp(protocol, SlsDeviceDetails.MiniApp.File);
 
-            // Command 34 returns the current directory as raw bytes spread over one or more
-            // messages.
+            // The current directory comes back as raw bytes spread over one or more messages.
             var bag = new ReadBag<ToolkitResult, CrcDataMessage>
             {
-                Command = new PlainProteusCommand(34, true),
+                Command = new PlainProteusCommand((byte)CommandNumbers.GetCurrentDirectory, true),
             };
             var response = await protocol.RunCommandList<ReadBag<ToolkitResult, CrcDataMessage>>(ToolkitForTheToolkit.ResponseReader<ToolkitResult, CrcDataMessage>, bag);
 
@@ -154,28 +152,28 @@ namespace Devices.Communication.Edge.Toolkit
             if (!files.Messages[0].NoFilesFound)
             {
                 ret = new List<FoundFile>();
-                var workingOnIt = files.Messages.Select(msg => msg.Data.ToArray());
+                var messagesData = files.Messages.Select(msg => msg.Data.ToArray());
                 FoundFile currFile = null;
                 // One entry can span several messages. A header starts each entry, its name runs
                 // until a zero byte, and the next entry's header begins in a new message.
-                foreach (var dataLet in workingOnIt)
+                foreach (var data in messagesData)
                 {
                     int dataIndex = 0;
                     if (currFile == null)
                     {
                         // Any bytes after the terminating zero in a message are not read.
-                        currFile = new FoundFile(MarshallingHelper.Inflate<FoundFileHeader>(dataLet, 0));
+                        currFile = new FoundFile(MarshallingHelper.Inflate<FoundFileHeader>(data, 0));
                         currFile.Filename = "";//this is a little nast
                         dataIndex += Marshal.SizeOf(typeof(FoundFileHeader));
                     }
                     // Without a zero byte the name carries on in the next message, so currFile is
                     // kept and appended to.
-                    int nullChar = Array.FindIndex(dataLet, dataIndex, b => b == 0);
+                    int nullChar = Array.FindIndex(data, dataIndex, b => b == 0);
                     if (nullChar == -1)
-                        currFile.Filename += Encoding.UTF8.GetString(dataLet, dataIndex, dataLet.Length - dataIndex);
+                        currFile.Filename += Encoding.UTF8.GetString(data, dataIndex, data.Length - dataIndex);
                     else
                     {
-                        currFile.Filename += Encoding.UTF8.GetString(dataLet, dataIndex, nullChar - dataIndex);
+                        currFile.Filename += Encoding.UTF8.GetString(data, dataIndex, nullChar - dataIndex);
                         ret.Add(currFile);
                         currFile = null;
                     }
@@ -206,9 +204,9 @@ namespace Devices.Communication.Edge.Toolkit
 
             var mdToPath = Path.GetFileName(directory);
 
-            ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new CreateDirectoryCommand(mdToPath), TimeSpan.FromSeconds(10));
-            if (cdResponse.ErrorCode != ErrorCodes.NoError)
-                throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
+            ProteusMessage mdResponse = await protocol.SendAndReceive<ProteusMessage>(new CreateDirectoryCommand(mdToPath), TimeSpan.FromSeconds(10));
+            if (mdResponse.ErrorCode != ErrorCodes.NoError)
+                throw new ProteusCommunicationException(mdResponse.ErrorCode, mdResponse.ExtendedErrorCode);
         }
 
         public static async Task RemoveDirectory(this IEdgeProtocol protocol, string directory)
@@ -221,11 +219,11 @@ namespace Devices.Communication.Edge.Toolkit
             while (directory.EndsWith("/"))
                 directory = directory.Substring(0, directory.Length - 1);
 
-            var mdToPath = Path.GetFileName(directory);
+            var rdToPath = Path.GetFileName(directory);
 
-            ProteusMessage cdResponse = await protocol.SendAndReceive<ProteusMessage>(new RemoveDirectoryCommand(mdToPath), TimeSpan.FromSeconds(10));
-            if (cdResponse.ErrorCode != ErrorCodes.NoError)
-                throw new ProteusCommunicationException(cdResponse.ErrorCode, cdResponse.ExtendedErrorCode);
+            ProteusMessage rdResponse = await protocol.SendAndReceive<ProteusMessage>(new RemoveDirectoryCommand(rdToPath), TimeSpan.FromSeconds(10));
+            if (rdResponse.ErrorCode != ErrorCodes.NoError)
+                throw new ProteusCommunicationException(rdResponse.ErrorCode, rdResponse.ExtendedErrorCode);
         }
 
         private static async Task LoadProteusMiniApp(IEdgeProtocol protocol, SlsDeviceDetails.MiniApp type)
