@@ -14,7 +14,7 @@ namespace Devices.Communication.Edge.Toolkit
     {
         public static async Task<GetVersionResponse> GetDeviceVersions(this IProtocol protocol)
         {
-            GetVersionResponse msgResult = new GetVersionResponse();
+            GetVersionResponse versions = new GetVersionResponse();
 
             foreach (GetVersionMessage.VersionOfWhat nextVersion in Enum.GetValues(typeof(GetVersionMessage.VersionOfWhat)))
             {
@@ -27,11 +27,11 @@ namespace Devices.Communication.Edge.Toolkit
 
                 if (prop != null)
                 {
-                    prop.SetValue(msgResult, msg.Version);
+                    prop.SetValue(versions, msg.Version);
                 }
             }
 
-            return msgResult;
+            return versions;
         }
 
         public static async Task<String> GetSerialNumber(this IProtocol protocol)
@@ -57,7 +57,7 @@ namespace Devices.Communication.Edge.Toolkit
                 CommandFactory = (offset, len) => new PacketDataCommand((CommandNumbers)ProteusProtocol.DeviceCommands.DisplayMessage, ++packetNumber, messageData, offset, crc)
             };
 
-            WriteBag<ToolkitResult, PacketAckMessage> bret = await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, bag);
+            await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, bag);
 
             return displayResponse;
         }
@@ -81,14 +81,14 @@ namespace Devices.Communication.Edge.Toolkit
 
             // The returned bag is not inspected, so any packet failure surfaces only through
             // exceptions from RunCommandList.
-            WriteBag<ToolkitResult, PacketAckMessage> bret = await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, bag);
+            await protocol.RunCommandList(ToolkitForTheToolkit.FrameWriter<ToolkitResult, PacketAckMessage>, bag);
 
             return loadAppResponse;
         }
 
         public static async Task ExecApp(this IProtocol protocol, string appTitle)
         {
-            await protocol.SendAndReceive<ProteusMessage>(new ExecAppCommand((appTitle)),
+            await protocol.SendAndReceive<ProteusMessage>(new ExecAppCommand(appTitle),
                     TimeSpan.FromSeconds(10));
         }
 

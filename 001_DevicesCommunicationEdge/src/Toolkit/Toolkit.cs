@@ -242,13 +242,13 @@ namespace Devices.Communication.Edge.Toolkit
             where T : ToolkitResult
             where RM : ProteusMessage, new()
         {
-            var ps = PacketDataCommand.MAX_PAYLOAD;
+            var packetSize = PacketDataCommand.MAX_PAYLOAD;
 
             // Ceiling division: with a payload of 256, 600 bytes take 3 packets, and empty data
             // sends none.
-            for (int i = 0; i < (context.FileData.Length + ps - 1) / ps; ++i)
+            for (int i = 0; i < (context.FileData.Length + packetSize - 1) / packetSize; ++i)
             {
-                var command = context.CommandFactory(i * ps, ps);
+                var command = context.CommandFactory(i * packetSize, packetSize);
 
                 if (context.ProgressCallback != null)
                 {
@@ -259,7 +259,7 @@ namespace Devices.Communication.Edge.Toolkit
                     context.ProgressCallback.Invoke(percent);
                 }
 
-                var aw = new AtomicExchange<RM>(new RM())
+                var exchange = new AtomicExchange<RM>(new RM())
                 {
                     Command = _ => command,
                     Timeout = TimeSpan.FromSeconds(10),
@@ -267,20 +267,20 @@ namespace Devices.Communication.Edge.Toolkit
                     {
                         if (msg is ProteusMessage)
                         {
-                            var b = msg as ProteusMessage;
-                            if (b.ErrorCode != ErrorCodes.NoError)
-                                throw new ProteusCommunicationException(b.ErrorCode, b.ExtendedErrorCode);
+                            var reply = msg as ProteusMessage;
+                            if (reply.ErrorCode != ErrorCodes.NoError)
+                                throw new ProteusCommunicationException(reply.ErrorCode, reply.ExtendedErrorCode);
                         }
 
                         if (msg is PacketAckMessage)
                         {
-                            var pma = msg as PacketAckMessage;
-                            if (command.Payload.ActualCrc != pma.ActualCrc)
+                            var ack = msg as PacketAckMessage;
+                            if (command.Payload.ActualCrc != ack.ActualCrc)
                                 throw new ProteusCommunicationException("CRC did not match on packet " + command.Payload.PacketNumber);
                             // A null or zero OverallCrc in the ack skips the overall check; only a
                             // non-zero reported value must equal the command's.
-                            if ((pma.OverallCrc ?? 1) != 0 && (command.OverallCrc != (pma.OverallCrc ?? command.OverallCrc)))
-                                throw new ProteusCommunicationException("Overall CRC did not match! " + command.OverallCrc + ", " + pma.OverallCrc.Value);
+                            if ((ack.OverallCrc ?? 1) != 0 && (command.OverallCrc != (ack.OverallCrc ?? command.OverallCrc)))
+                                throw new ProteusCommunicationException("Overall CRC did not match! " + command.OverallCrc + ", " + ack.OverallCrc.Value);
                         }
 
                         return a;
@@ -291,7 +291,7 @@ namespace Devices.Communication.Edge.Toolkit
                     },
                 };
 
-                yield return aw;
+                yield return exchange;
             }
         }
         /// <summary>
@@ -306,7 +306,7 @@ namespace Devices.Communication.Edge.Toolkit
             {
                 var thisChunk = context.FileData.Skip(i * 0x40).Take(0x40).ToArray();
 
-                var aw = new AtomicExchange<RM>(new RM())
+                var exchange = new AtomicExchange<RM>(new RM())
                 {
                     Command = _ => new RawProteusCommand(thisChunk),
                     Timeout = TimeSpan.FromSeconds(10),
@@ -314,10 +314,10 @@ namespace Devices.Communication.Edge.Toolkit
                     {
                         if (msg is ProteusMessage)
                         {
-                            var pma = (ProteusMessage)msg;
+                            var echo = (ProteusMessage)msg;
                             // Any difference between the echo and the sent chunk, including
                             // length, is reported as a flash write error.
-                            if (! pma.RawContent.SequenceEqual(thisChunk))
+                            if (! echo.RawContent.SequenceEqual(thisChunk))
                                 throw new ProteusCommunicationException(ErrorCodes.CommandSpecific, ErrorCodes.FlashWriteError);
                         }
 
@@ -329,7 +329,7 @@ namespace Devices.Communication.Edge.Toolkit
                     },
                 };
 
-                yield return aw;
+                yield return exchange;
             }
         }
     }
