@@ -53,7 +53,7 @@ namespace Distributor.Communication
             if (isCm.IsMatch(protocol.DeviceDetails.PrettyName))
             {
                 Protocol = (IEdgeProtocol)protocol;
-                ((IProtocol)Protocol).ModeHint = 16384L;
+                Protocol.ModeHint = 16384L;
                 return true;
             }
             return false;
@@ -65,8 +65,8 @@ namespace Distributor.Communication
 
             var serial = Protocol.DeviceDetails.SerialNumber;
 
-            var di = await Protocol.GetDeviceVersions();
-            var firmwareVersion = di.FirmwareNios;
+            var versions = await Protocol.GetDeviceVersions();
+            var firmwareVersion = versions.FirmwareNios;
 
             // Stays true unless some 17-character folder holds an .epq file.
             bool upToDate = true;
@@ -138,13 +138,13 @@ namespace Distributor.Communication
 
                     Protocol.DeviceDetails.SerialNumber = await Protocol.GetSerialNumber();
 
-                    var d = await Protocol.GetDeviceVersions();
-                    foreach (PropertyInfo prop in d.GetType().GetProperties())
+                    var versions = await Protocol.GetDeviceVersions();
+                    foreach (PropertyInfo prop in versions.GetType().GetProperties())
                     {
                         // Copies each version property by name onto DeviceDetails, so
                         // DeviceDetails must have a property of the same name for each one, or
                         // GetProperty returns null and this throws.
-                        Protocol.DeviceDetails.GetType().GetProperty(prop.Name).SetValue(Protocol.DeviceDetails, prop.GetValue(d));
+                        Protocol.DeviceDetails.GetType().GetProperty(prop.Name).SetValue(Protocol.DeviceDetails, prop.GetValue(versions));
                     }
 
                     // Interrogation succeeded.
@@ -183,12 +183,12 @@ namespace Distributor.Communication
                         {
                             // For a 100-byte read this saves bytes 23 to 99, which is 77 bytes. A
                             // read shorter than 23 bytes makes the length negative and throws.
-                            saveData = new byte[fileData.Length - 23];
+                            saveData = new byte[fileData.Length - PECHEADER.Length];
                             Array.Copy(fileData, PECHEADER.Length, saveData, 0, fileData.Length - PECHEADER.Length);
                         }
                         else
                         {
-                            throw new ArgumentException($"HP Tuner's files must have an epq extension.", nameof(vin));
+                            throw new ArgumentException("HP Tuner's files must have an epq extension.", nameof(vin));
                         }
                     }
                     else if (fileData[1] != 0x02 && fileData[2] == 0x14)
@@ -199,14 +199,14 @@ namespace Distributor.Communication
                         }
                         else
                         {
-                            throw new ArgumentException($"Non HP Tuner's files must have a pec extension", nameof(vin));
+                            throw new ArgumentException("Non HP Tuner's files must have a pec extension", nameof(vin));
                         }
                     }
                 }
 
                 if(saveData == null)
                 {
-                    throw new ArgumentException($"Cannot strip PEC header.", nameof(vin));
+                    throw new ArgumentException("Cannot strip PEC header.", nameof(vin));
                 }
 
                 state = "Saving file";
@@ -268,8 +268,7 @@ namespace Distributor.Communication
                                 await Protocol.WriteFile(fileName, saveData, (percent) => onUpdate?.Invoke(state, percent));
                             }
 
-                            var levelLineTemplate = LEVELLINESOURCE;
-                            levelLines += string.Format(levelLineTemplate, levelIndex, System.Security.SecurityElement.Escape(Path.GetFileNameWithoutExtension(file.Name)));
+                            levelLines += string.Format(LEVELLINESOURCE, levelIndex, System.Security.SecurityElement.Escape(Path.GetFileNameWithoutExtension(file.Name)));
                             levelIndex++;
                         }
                         else
@@ -278,8 +277,6 @@ namespace Distributor.Communication
                             // and LevelNames.xml is not updated.
                             throw new Exception("Cannot read level file data.");
                         }
-
-                        saveData = null;
                     }
                 }
 
@@ -307,7 +304,7 @@ $"<?xml version=\"1.0\" encoding=\"utf-8\" ?>\n<!--id, longname are the only par
             // Only the top level is read here; subfolders are listed during the recursion.
             var entries = Directory.GetFileSystemEntries(pathToClone);
 
-            await Protocol.ChangeDirectory($"/");
+            await Protocol.ChangeDirectory("/");
 
             await CloneOneFolderLevel("", pathToClone, entries, totalFilesAndFolders, 0, progressEmitter);
 
